@@ -6,10 +6,14 @@ using UnityEngine;
 
 namespace TemporalEchoes;
 
-public enum EchoBubbleColor
+/// <summary>
+/// Member names must match the colour strings stored in preferences and messages, because Parse
+/// reads them back by name; renaming a member makes old saved values fall back to Orange.
+/// </summary>
+internal enum EchoBubbleColor
 {
-    Red,
     Orange,
+    Red,
     Yellow,
     Green,
     Cyan,

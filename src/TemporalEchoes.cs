@@ -220,21 +220,6 @@ internal class PhotoEchoMarker
     public float HideAtTime;
 }
 
-/// <summary>
-/// Member names must match the colour strings stored in preferences and messages, because Parse
-/// reads them back by name; renaming a member makes old saved values fall back to Orange.
-/// </summary>
-internal enum EchoBubbleColor
-{
-    Orange,
-    Red,
-    Yellow,
-    Green,
-    Cyan,
-    Blue,
-    Purple
-}
-
 internal static class EchoPreferences
 {
     /// <summary>
