@@ -90,7 +90,7 @@ public class Core : MelonMod
         PropertyNameCaseInsensitive = true
     };
 
-    private const string ServerUrl = "https://temporal-echoes.example";
+    internal const string ServerUrl = "https://temporal-echoes.example";
     /// <summary>
     /// Root under MelonLoader's UserData folder; Levels holds text files, Photos/Levels holds photo
     /// metadata files and Photos/Images holds the image files.
@@ -492,7 +492,7 @@ public class Core : MelonMod
     /// </summary>
     private static string NormalizeServerUrl()
     {
-        return ServerUrl.Trim().TrimEnd('/');
+        return EchoPreferences.ServerUrl.Trim().TrimEnd('/');
     }
 
     /// <summary>

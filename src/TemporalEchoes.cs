@@ -241,6 +241,7 @@ internal static class EchoPreferences
     private static MelonPreferences_Entry<string>? _bubbleColor;
     private static MelonPreferences_Entry<float>? _echoDisplaySeconds;
     private static MelonPreferences_Entry<float>? _photoEchoDisplaySeconds;
+    private static MelonPreferences_Entry<string>? _serverUrl;
 
     /// <summary>
     /// Each getter reads the live entry value and falls back to the same default Setup uses when
@@ -263,6 +264,10 @@ internal static class EchoPreferences
     public static float EchoNotifyCooldownSeconds => EchoDisplaySeconds + 1f;
     public static float PhotoEchoDisplaySeconds => ClampEchoDisplaySeconds(_photoEchoDisplaySeconds?.Value ?? 5f);
     public static float PhotoEchoNotifyCooldownSeconds => PhotoEchoDisplaySeconds + 1f;
+    /// <summary>
+    /// Address of the echo service; a user edits the preferences file to point it elsewhere.
+    /// </summary>
+    public static string ServerUrl => _serverUrl?.Value ?? Core.ServerUrl;
 
     /// <summary>
     /// Must run once before any setter. CreateEntry returns the stored value when the entry already
@@ -278,6 +283,7 @@ internal static class EchoPreferences
         _bubbleColor = _category.CreateEntry("BubbleColor", EchoBubbleColor.Orange.ToString(), "Bubble Color");
         _echoDisplaySeconds = _category.CreateEntry("EchoDisplaySeconds", 5f, "Echo Display Time");
         _photoEchoDisplaySeconds = _category.CreateEntry("PhotoEchoDisplaySeconds", 5f, "Photo Echo Display Time");
+        _serverUrl = _category.CreateEntry("ServerUrl", Core.ServerUrl, "Server URL");
         // On first run, or when the secret was cleared, this builds a 64-character hex value from
         // two GUIDs in N format and saves at once, so later sessions reuse the same secret.
         if (string.IsNullOrWhiteSpace(_authorSecret.Value))
