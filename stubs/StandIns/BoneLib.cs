@@ -53,14 +53,14 @@ namespace BoneLib
         public static GameObject? LeftHand { get; private set; }
         public static GameObject? RightHand { get; private set; }
 
-        /// <summary>Builds the rig at the origin: head at 1.7 m, chest at 1.3 m, hands at waist height.</summary>
+        /// <summary>Builds the rig at the origin: head at 1.7 m, chest at 1.3 m, hands low at the sides.</summary>
         public static void SpawnRig()
         {
             RigManager = new GameObject("RigManager");
             Head = Part("Head", new Vector3(0f, 1.7f, 0f)).transform;
             Chest = Part("Chest", new Vector3(0f, 1.3f, 0f)).transform;
-            LeftHand = Part("LeftHand", new Vector3(-0.3f, 1f, 0f));
-            RightHand = Part("RightHand", new Vector3(0.3f, 1f, 0f));
+            LeftHand = Part("LeftHand", new Vector3(-0.4f, 0.8f, 0f));
+            RightHand = Part("RightHand", new Vector3(0.4f, 0.8f, 0f));
             foreach (var hand in new[] { LeftHand, RightHand })
             {
                 hand.AddComponent<Rigidbody>();
