@@ -520,7 +520,15 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
 
-        public bool SetData(Il2CppStructArray<float> data, int offsetSamples) => data.Length <= samples * channels;
+        internal float[] Data = Array.Empty<float>();
+
+        public bool SetData(Il2CppStructArray<float> data, int offsetSamples)
+        {
+            if (data.Length > samples * channels)
+                return false;
+            Data = Enumerable.Range(0, data.Length).Select(i => data[i]).ToArray();
+            return true;
+        }
     }
 
     /// <summary>No audio device here: a played clip is printed.</summary>
