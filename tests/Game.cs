@@ -23,12 +23,14 @@ internal sealed class Game : IDisposable
     private const float FrameSeconds = 1f / 30f;
     private readonly Core _mod;
 
-    public Game(string? serverUrl = null, string? userData = null)
+    /// <summary>A first start points the preferences at the given echo service, as a user does.</summary>
+    public Game(string serverUrl, string? userData = null)
     {
         UserData = userData ?? NewFolder();
         MelonLoader.Utils.MelonEnvironment.UserDataDirectory = UserData;
-        if (serverUrl != null)
-            File.WriteAllText(Path.Combine(UserData, "MelonPreferences.cfg"), $"[TemporalEchoes]\nServerUrl = \"{serverUrl}\"\n");
+        var preferences = Path.Combine(UserData, "MelonPreferences.cfg");
+        if (!File.Exists(preferences))
+            File.WriteAllText(preferences, $"[TemporalEchoes]\nServerUrl = \"{serverUrl}\"\n");
         MelonPreferences.Reset();
         MelonCoroutines.StopAll();
         Hooking.ClearHandlers();

@@ -32,7 +32,7 @@ public class JobTests
     [Fact]
     public void StartUpBuildsTheMenuAndSavesASecret()
     {
-        using var game = new Game();
+        using var game = new Game(_url);
         var root = game.Find<PageLinkElement>("Temporal Echoes").LinkedPage;
         Assert.Equal(
             new[] { "Enable Mod", "Your Name", "Use Steam Name", "Echo Color", "Debug Info", "Reload Echoes", "Join Discord", "Text Echo", "Photo Echo", "My Echoes" },
@@ -45,7 +45,7 @@ public class JobTests
     public void SettingsPersistAcrossStarts()
     {
         string userData;
-        using (var game = new Game())
+        using (var game = new Game(_url))
         {
             userData = game.UserData;
             game.Find<StringElement>("Temporal Echoes > Your Name").Set("Ann");
@@ -54,7 +54,7 @@ public class JobTests
             game.Find<FloatElement>("Temporal Echoes > Text Echo > Text Echo Display Time").Set(12f);
         }
 
-        using var again = new Game(userData: userData);
+        using var again = new Game(_url, userData);
         Assert.Equal("Ann", again.Find<StringElement>("Temporal Echoes > Your Name").Value);
         Assert.Equal("Cyan", again.Find<EnumElement>("Temporal Echoes > Echo Color").Value.ToString());
         Assert.True(again.Find<BoolElement>("Temporal Echoes > Debug Info").Value);
@@ -64,7 +64,7 @@ public class JobTests
     [Fact]
     public void UseSteamNameSetsTheNameOrSaysItIsMissing()
     {
-        using var game = new Game();
+        using var game = new Game(_url);
         SteamClient.Name = " ";
         game.Press("Use Steam Name");
         Assert.Equal("Steam name not found.", Notifier.Sent.Last().Message);
@@ -121,7 +121,7 @@ public class JobTests
     [Fact]
     public void TouchingAnEchoNotifiesOncePerCooldown()
     {
-        using var game = new Game();
+        using var game = new Game(_url);
         game.LoadLevel("Touch.Level");
         game.CreateTextEcho("touch me");
         var hand = Player.RightHand!.transform;
@@ -198,7 +198,7 @@ public class JobTests
     [Fact]
     public void ReloadIsRefusedWithinItsCooldown()
     {
-        using var game = new Game();
+        using var game = new Game(_url);
         game.LoadLevel("Reload.Level");
         game.Press("Reload Echoes");
         game.Press("Reload Echoes");
