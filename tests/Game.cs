@@ -81,18 +81,7 @@ internal sealed class Game : IDisposable
         Assert.Equal(0, MelonCoroutines.Count);
     }
 
-    public T Find<T>(string path) where T : Element
-    {
-        var page = Page.Root;
-        Element? found = null;
-        foreach (var segment in path.Split('>').Select(s => s.Trim()))
-        {
-            found = page!.Elements.FirstOrDefault(e => e.ElementName == segment)
-                ?? (int.TryParse(segment, out var number) ? page.Elements[number - 1] : null);
-            page = (found as PageLinkElement)?.LinkedPage;
-        }
-        return Assert.IsType<T>(found);
-    }
+    public T Find<T>(string path) where T : Element => Assert.IsType<T>(Page.Root.Find(path));
 
     public void Press(string path) => Find<FunctionElement>("Temporal Echoes > " + path).Press();
 

@@ -71,7 +71,7 @@ while (input.ReadLine() is { } line)
                 PrintPage(Page.Root, "");
                 break;
             case "press":
-                if (Find(rest) is FunctionElement function)
+                if (Page.Root.Find(rest) is FunctionElement function)
                     function.Press();
                 else
                     Console.WriteLine("Not a function entry: " + rest);
@@ -124,7 +124,7 @@ static float Coordinate(string text) => float.Parse(text, CultureInfo.InvariantC
 static void Set(string text)
 {
     var split = text.IndexOf('=');
-    var element = Find(text[..split]);
+    var element = Page.Root.Find(text[..split]);
     var value = text[(split + 1)..].Trim();
     switch (element)
     {
@@ -134,21 +134,6 @@ static void Set(string text)
         case FloatElement number: number.Set(Coordinate(value)); break;
         default: Console.WriteLine("Not a value entry: " + text[..split].Trim()); break;
     }
-}
-
-static Element? Find(string path)
-{
-    var page = Page.Root;
-    Element? found = null;
-    foreach (var segment in path.Split('>').Select(s => s.Trim()))
-    {
-        if (page == null)
-            return null;
-        found = page.Elements.FirstOrDefault(e => e.ElementName == segment)
-            ?? (int.TryParse(segment, out var number) && number >= 1 && number <= page.Elements.Count ? page.Elements[number - 1] : null);
-        page = (found as PageLinkElement)?.LinkedPage;
-    }
-    return found;
 }
 
 static void PrintPage(Page page, string indent)

@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using BoneLib.Notifications;
 using UnityEngine;
 
@@ -108,14 +109,9 @@ namespace BoneLib.BoneMenu
 {
     public abstract class Element
     {
-        protected Element(string name, Color color)
-        {
-            ElementName = name;
-            ElementColor = color;
-        }
+        protected Element(string name, Color color) => ElementName = name;
 
         public string ElementName { get; set; }
-        public Color ElementColor { get; set; }
         public abstract string Describe();
     }
 
@@ -206,17 +202,16 @@ namespace BoneLib.BoneMenu
 
     public sealed class Page
     {
-        private Page(string name, Color color, Page? parent) => (Name, Color, Parent) = (name, color, parent);
+        private Page(string name, Color color) => (Name, Color) = (name, color);
 
-        public static Page Root { get; private set; } = new("BoneMenu", Color.white, null);
+        public static Page Root { get; private set; } = new("BoneMenu", Color.white);
         public string Name { get; }
         public Color Color { get; }
-        public Page? Parent { get; }
         public List<Element> Elements { get; } = new();
 
         public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
         {
-            var page = new Page(name, color, this);
+            var page = new Page(name, color);
             if (createLink)
                 Elements.Add(new PageLinkElement(page));
             return page;
@@ -233,7 +228,23 @@ namespace BoneLib.BoneMenu
         public void RemoveAll() => Elements.Clear();
 
         /// <summary>Starts the menu anew, as a fresh start of the game does.</summary>
-        public static void ResetRoot() => Root = new Page("BoneMenu", Color.white, null);
+        public static void ResetRoot() => Root = new Page("BoneMenu", Color.white);
+
+        /// <summary>Finds an element by page and entry names, or their numbers from 1, joined by '&gt;'.</summary>
+        public Element? Find(string path)
+        {
+            Page? page = this;
+            Element? found = null;
+            foreach (var segment in path.Split('>').Select(s => s.Trim()))
+            {
+                if (page == null)
+                    return null;
+                found = page.Elements.FirstOrDefault(e => e.ElementName == segment)
+                    ?? (int.TryParse(segment, out var number) && number >= 1 && number <= page.Elements.Count ? page.Elements[number - 1] : null);
+                page = (found as PageLinkElement)?.LinkedPage;
+            }
+            return found;
+        }
 
         private T Add<T>(T element) where T : Element
         {
@@ -257,14 +268,9 @@ namespace BoneLib.BoneMenu
 
     public static class Menu
     {
-        public static Page? CurrentPage { get; private set; }
         public static Dialog? OpenDialog { get; private set; }
 
-        public static void OpenPage(Page? page)
-        {
-            CurrentPage = page;
-            Console.WriteLine($"[BoneMenu] Opened page: {page?.Name}");
-        }
+        public static void OpenPage(Page? page) => Console.WriteLine($"[BoneMenu] Opened page: {page?.Name}");
 
         public static void DisplayDialog(string title, string message, Texture2D? icon = null, Action? confirmAction = null, Action? denyAction = null)
         {

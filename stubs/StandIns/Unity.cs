@@ -245,7 +245,6 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject!;
         public Transform transform => gameObject.transform;
         internal void Attach(GameObject owner) => _gameObject = owner;
-        public T? GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
 
         internal override void OnDestroyed()
         {
