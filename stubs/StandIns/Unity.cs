@@ -441,7 +441,9 @@ namespace UnityEngine
     {
         public static bool LoadImage(Texture2D texture, byte[] data)
         {
-            using var bitmap = SKBitmap.Decode(data);
+            // Unity answers false for bytes it can't decode; SKBitmap.Decode would throw on them.
+            using var codec = SKCodec.Create(new SKMemoryStream(data));
+            using var bitmap = codec == null ? null : SKBitmap.Decode(codec);
             if (bitmap == null)
                 return false;
             texture.Resize(bitmap.Width, bitmap.Height);
