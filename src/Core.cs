@@ -1372,15 +1372,28 @@ public class Core : MelonMod
     }
 
     /// <summary>
-    /// When the download completes, the downloaded file replaces the in-memory one entirely. It is
-    /// stamped with the current barcode, hash and title, then saved and re-rendered. Unlike photos,
-    /// no local entries are merged back.
+    /// When the download completes, the downloaded file replaces the in-memory one. It is stamped
+    /// with the current barcode, hash and title, then saved and re-rendered. As with photos, local
+    /// echoes not yet synced are merged back, and a download for a level that is no longer current
+    /// is dropped.
     /// </summary>
     private static IEnumerator DownloadCurrentLevelFromServer()
     {
-        return _api.DownloadLevel(_currentBarcode, downloaded =>
+        var barcode = _currentBarcode;
+        return _api.DownloadLevel(barcode, downloaded =>
         {
+            if (barcode != _currentBarcode)
+                return;
+
+            var pending = _currentFile?.messages?.FindAll(echo =>
+                !string.Equals(echo.syncState, "synced", StringComparison.OrdinalIgnoreCase))
+                ?? new List<EchoMessage>();
             _currentFile = downloaded;
+            foreach (var echo in pending)
+            {
+                if (!_currentFile.messages.Exists(existing => string.Equals(existing.uuid, echo.uuid, StringComparison.OrdinalIgnoreCase)))
+                    _currentFile.messages.Add(echo);
+            }
             _currentFile.levelBarcode = _currentBarcode;
             _currentFile.levelHash = HashBarcode(_currentBarcode);
             _currentFile.levelTitle = _currentLevelTitle;
@@ -1404,12 +1417,16 @@ public class Core : MelonMod
 
     /// <summary>
     /// Merges rather than replaces, keeping local photos not yet synced, then saves, renders and
-    /// rebuilds the menu.
+    /// rebuilds the menu; a download for a level that is no longer current is dropped.
     /// </summary>
     private static IEnumerator DownloadCurrentPhotosFromServer()
     {
-        return _api.DownloadPhotos(_currentBarcode, downloaded =>
+        var barcode = _currentBarcode;
+        return _api.DownloadPhotos(barcode, downloaded =>
         {
+            if (barcode != _currentBarcode)
+                return;
+
             ApplyDownloadedPhotoLevel(downloaded);
             SaveCurrentPhotoLevelFile();
             RenderCurrentLevelPhotos();
@@ -1419,12 +1436,16 @@ public class Core : MelonMod
 
     /// <summary>
     /// After upload, the server's copy updates this object's fields, the object is written back
-    /// into the list by uuid, and the file is saved.
+    /// into the list by uuid, and the file is saved, unless the level has changed meanwhile.
     /// </summary>
     private static IEnumerator UploadPhotoToServer(PhotoEchoMetadata photo)
     {
-        return _api.UploadPhoto(_currentBarcode, photo, synced =>
+        var barcode = _currentBarcode;
+        return _api.UploadPhoto(barcode, photo, synced =>
         {
+            if (barcode != _currentBarcode)
+                return;
+
             CopySyncedPhotoFields(photo, synced);
             UpdatePhotoEcho(photo);
             SaveCurrentPhotoLevelFile();
@@ -1434,15 +1455,20 @@ public class Core : MelonMod
 
     /// <summary>
     /// Skips when there is no photo or level. After the image arrives, the entry is stored and
-    /// saved, and the photo is shown only if the renderer reports that the reload worked.
+    /// saved if the level is still current, and the photo is shown only if the renderer reports
+    /// that the reload worked.
     /// </summary>
     private static IEnumerator DownloadPhotoFileFromServer(PhotoEchoMetadata photo)
     {
         if (photo == null || string.IsNullOrWhiteSpace(_currentBarcode))
             yield break;
 
-        yield return _api.DownloadPhotoFile(_currentBarcode, photo, () =>
+        var barcode = _currentBarcode;
+        yield return _api.DownloadPhotoFile(barcode, photo, () =>
         {
+            if (barcode != _currentBarcode)
+                return;
+
             UpdatePhotoEcho(photo);
             SaveCurrentPhotoLevelFile();
             if (_photoRenderer.ReloadPhotoFile(photo.uuid))

@@ -6,10 +6,12 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
+using System.Threading;
 using BoneLib;
 using BoneLib.BoneMenu;
 using BoneLib.Notifications;
 using Il2CppSteamworks;
+using MelonLoader;
 using UnityEngine;
 using Xunit;
 
@@ -93,7 +95,7 @@ public class JobTests
     }
 
     [Fact]
-    public void LevelLoadShowsServerEchoesOnAFreshStartAndKeepsPendingPhotos()
+    public void LevelLoadShowsServerEchoesOnAFreshStartAndKeepsPendingEchoes()
     {
         using (var author = new Game(_url))
         {
@@ -109,6 +111,11 @@ public class JobTests
         var photos = JsonSerializer.Deserialize<LevelPhotoEchoFile>(File.ReadAllText(photoFile))!;
         photos.photos.Add(pending);
         File.WriteAllText(photoFile, JsonSerializer.Serialize(photos));
+        var unsynced = new EchoMessage { uuid = System.Guid.NewGuid().ToString("N"), body = "offline", color = "Red", position = new SerializableVector3 { x = 7 }, syncState = "pending" };
+        var textFile = Directory.GetFiles(Path.Combine(game.ModData, "Levels")).Single();
+        var texts = JsonSerializer.Deserialize<LevelEchoFile>(File.ReadAllText(textFile))!;
+        texts.messages.Add(unsynced);
+        File.WriteAllText(textFile, JsonSerializer.Serialize(texts));
 
         game.Press("Reload Echoes");
         game.Settle();
@@ -116,6 +123,17 @@ public class JobTests
         var message = Assert.Single(ServerMessages("Load.Level").messages);
         Assert.Contains(GameObject.All, g => g.name == "Temporal Echo " + message.uuid);
         Assert.Contains(GameObject.All, g => g.name == "Temporal Photo Echo " + pending.uuid);
+        Assert.Contains(GameObject.All, g => g.name == "Temporal Echo " + unsynced.uuid);
+        Assert.Contains(unsynced.uuid, File.ReadAllText(textFile));
+
+        // A download still running when the player moves on is not applied to the next level.
+        game.Run(5f);
+        game.Press("Reload Echoes");
+        Hooking.UnloadLevel();
+        Hooking.LoadLevel("Other.Level", "Other");
+        for (var deadline = System.DateTime.UtcNow.AddSeconds(10); MelonCoroutines.Count > 1 && System.DateTime.UtcNow < deadline; Thread.Sleep(2))
+            game.Run(0.01f);
+        Assert.DoesNotContain(GameObject.All, g => g.name == "Temporal Echo " + message.uuid);
     }
 
     [Fact]
