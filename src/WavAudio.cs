@@ -47,7 +47,9 @@ internal static class WavAudio
         while (stream.Position + 8 <= stream.Length)
         {
             string chunkId = ReadFourCc(reader);
-            int chunkSize = reader.ReadInt32();
+            // Sizes are unsigned 32-bit; an all-ones data size, left by streaming writers, runs to
+            // the end of the file.
+            long chunkSize = reader.ReadUInt32();
             long chunkDataStart = stream.Position;
             long chunkEnd = chunkDataStart + chunkSize;
 
@@ -62,21 +64,17 @@ internal static class WavAudio
                 bitsPerSample = reader.ReadInt16();
 
                 // In the extensible layout, the first two bytes of the sub-format GUID replace the
-                // format code, so 1 still means PCM and 3 means float.
+                // format code, so 1 still means PCM and 3 means float. The valid bits sit at the top
+                // of each sample container, so samples are read by the container size.
                 if (audioFormat == WavFormatExtensible && chunkSize >= 40)
                 {
                     _ = reader.ReadInt16();
-                    short validBitsPerSample = reader.ReadInt16();
+                    _ = reader.ReadInt16();
                     _ = reader.ReadInt32();
                     byte[] subFormat = reader.ReadBytes(16);
                     if (subFormat.Length == 16)
                     {
                         audioFormat = BitConverter.ToInt16(subFormat, 0);
-                    }
-
-                    if (validBitsPerSample > 0 && validBitsPerSample <= bitsPerSample)
-                    {
-                        bitsPerSample = validBitsPerSample;
                     }
                 }
             }
@@ -84,7 +82,7 @@ internal static class WavAudio
             {
                 // A later data chunk replaces an earlier one, and a truncated file yields fewer
                 // bytes.
-                dataBytes = reader.ReadBytes(chunkSize);
+                dataBytes = reader.ReadBytes((int)Math.Min(chunkSize, stream.Length - stream.Position));
             }
 
             // Chunks are padded to even lengths, so a 17-byte chunk is followed by one pad byte
@@ -115,11 +113,12 @@ internal static class WavAudio
 
     private static float[]? DecodeSamples(byte[] data, short audioFormat, short bitsPerSample)
     {
-        // 32-bit float data is copied byte for byte with no scaling.
+        // 32-bit float data is copied byte for byte with no scaling; a trailing partial sample is
+        // dropped.
         if (audioFormat == WavFormatIeeeFloat && bitsPerSample == 32)
         {
             float[] floatSamples = new float[data.Length / 4];
-            Buffer.BlockCopy(data, 0, floatSamples, 0, data.Length);
+            Buffer.BlockCopy(data, 0, floatSamples, 0, floatSamples.Length * 4);
             return floatSamples;
         }
 

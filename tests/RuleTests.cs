@@ -137,7 +137,7 @@ public class RuleTests
         }
     }
 
-    private static byte[] Wav(short format, short channels, short bits, byte[] data, bool extensible = false)
+    private static byte[] Wav(short format, short channels, short bits, byte[] data, bool extensible = false, short validBits = 0)
     {
         using var stream = new MemoryStream();
         using var writer = new BinaryWriter(stream);
@@ -155,7 +155,7 @@ public class RuleTests
         if (extensible)
         {
             writer.Write((short)22);
-            writer.Write(bits);
+            writer.Write(validBits > 0 ? validBits : bits);
             writer.Write(0);
             writer.Write(format);
             writer.Write(new byte[14]);
@@ -175,6 +175,12 @@ public class RuleTests
         Assert.Equal(new[] { -1f }, WavAudio.LoadClip(Wav(1, 1, 32, BitConverter.GetBytes(int.MinValue)), "a")!.Data);
         Assert.Equal(new[] { 0.25f }, WavAudio.LoadClip(Wav(3, 1, 32, BitConverter.GetBytes(0.25f)), "a")!.Data);
         Assert.Equal(new[] { -1f }, WavAudio.LoadClip(Wav(1, 1, 16, new byte[] { 0x00, 0x80 }, extensible: true), "a")!.Data);
+        Assert.Equal(new[] { 0.25f }, WavAudio.LoadClip(Wav(3, 1, 32, BitConverter.GetBytes(0.25f).Append((byte)1).ToArray()), "a")!.Data);
+        var valid24 = BitConverter.GetBytes(int.MinValue).Concat(BitConverter.GetBytes(0x40000000)).ToArray();
+        Assert.Equal(new[] { -1f, 0.5f }, WavAudio.LoadClip(Wav(1, 1, 32, valid24, extensible: true, validBits: 24), "a")!.Data);
+        var streamed = Wav(1, 1, 16, new byte[] { 0x00, 0x80 });
+        BitConverter.GetBytes(uint.MaxValue).CopyTo(streamed, streamed.Length - 6);
+        Assert.Equal(new[] { -1f }, WavAudio.LoadClip(streamed, "a")!.Data);
         var stereo = WavAudio.LoadClip(Wav(1, 2, 16, new byte[8]), "a")!;
         Assert.Equal((2, 2, 8000), (stereo.samples, stereo.channels, stereo.frequency));
     }
