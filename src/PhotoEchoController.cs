@@ -183,6 +183,12 @@ internal sealed class PhotoEchoController
         // before the capture camera is built.
         yield return new WaitForEndOfFrame();
 
+        // The marker may have been deleted during the countdown; the capture then fails.
+        if (_cameraMarker == null)
+        {
+            yield break;
+        }
+
         var capturePosition = _cameraMarker.transform.position;
         var captureRotation = GetCaptureRotation();
         var cameraObject = CreateCamera(capturePosition, captureRotation);
@@ -191,9 +197,9 @@ internal sealed class PhotoEchoController
 
         try
         {
-            // Android builds get a 32-bit depth buffer on the render texture; other platforms get
-            // none.
-            var depth = IsQuest() ? 32 : 0;
+            // The render texture needs a depth buffer for the scene to draw with occlusion: 32-bit
+            // on Android builds, 24-bit on other platforms.
+            var depth = IsQuest() ? 32 : 24;
             renderTexture = new RenderTexture(PhotoSize, PhotoSize, depth);
             cameraObject.targetTexture = renderTexture;
             yield return null;
@@ -545,6 +551,7 @@ internal sealed class PhotoEchoController
         if (!ImageConversion.LoadImage(texture, data))
         {
             _logWarning($"Failed to load embedded icon: {resourceName}");
+            UnityEngine.Object.Destroy(texture);
             return null;
         }
 
