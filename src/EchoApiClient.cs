@@ -81,7 +81,7 @@ internal sealed class EchoApiClient {
         // notification.
         if (!_isEnabled() || string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(barcode)) yield break;
         var url = baseUrl + "/api/messages?barcode=" + Uri.EscapeDataString(barcode);
-        var request = UnityWebRequest.Get(url);
+        using var request = UnityWebRequest.Get(url);
         // UnityWebRequest.timeout is in seconds.
         request.timeout = 20;
         yield return request.SendWebRequest();
@@ -117,7 +117,7 @@ internal sealed class EchoApiClient {
         var baseUrl = _baseUrl();
         if (!_isEnabled() || string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(barcode)) yield break;
         var url = baseUrl + "/api/photos?barcode=" + Uri.EscapeDataString(barcode);
-        var request = UnityWebRequest.Get(url);
+        using var request = UnityWebRequest.Get(url);
         request.timeout = 20;
         yield return request.SendWebRequest();
         if (!_isEnabled()) yield break;
@@ -155,7 +155,7 @@ internal sealed class EchoApiClient {
         // Both the barcode and the uuid are escaped, because the uuid comes from downloaded
         // metadata.
         var url = $"{baseUrl}/api/photos/file?barcode={Uri.EscapeDataString(levelBarcode)}&uuid={Uri.EscapeDataString(photo.uuid)}";
-        var request = UnityWebRequest.Get(url);
+        using var request = UnityWebRequest.Get(url);
         // Photo files get 30 seconds, against 20 for JSON requests.
         request.timeout = 30;
         yield return request.SendWebRequest();

@@ -627,8 +627,8 @@ namespace UnityEngine.Networking
         public string text => System.Text.Encoding.UTF8.GetString(data);
     }
 
-    /// <summary>Does a real HTTP GET through HttpClient.</summary>
-    public sealed class UnityWebRequest
+    /// <summary>Does a real HTTP GET through HttpClient; Dispose lets go of the downloaded bytes.</summary>
+    public sealed class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
@@ -643,6 +643,8 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; } = new();
 
         public static UnityWebRequest Get(string url) => new(url);
+
+        public void Dispose() => downloadHandler.data = Array.Empty<byte>();
 
         public UnityWebRequestAsyncOperation SendWebRequest() => new() { Task = Send() };
 
