@@ -246,6 +246,7 @@ internal sealed class EchoRenderer
         if (!ImageConversion.LoadImage(texture, data))
         {
             _logWarning("Failed to load embedded icon: " + resourceName);
+            UnityEngine.Object.Destroy(texture);
             return null;
         }
 

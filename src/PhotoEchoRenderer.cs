@@ -186,13 +186,23 @@ internal sealed class PhotoEchoRenderer
     }
 
     /// <summary>
-    /// Each marker owns its photo texture, so it is destroyed here. Album textures are shared by
-    /// all markers and kept for the next level.
+    /// Each marker owns its material, photo sprite and photo texture, so they are destroyed here.
+    /// Album textures and sprites are shared by all markers and kept for the next level.
     /// </summary>
     public void Clear()
     {
         foreach (PhotoEchoMarker marker in _markers)
         {
+            if (marker.Renderer != null)
+            {
+                UnityEngine.Object.Destroy(marker.Renderer.material);
+            }
+
+            if (marker.PhotoSprite != null)
+            {
+                UnityEngine.Object.Destroy(marker.PhotoSprite);
+            }
+
             if (marker.Root != null)
             {
                 UnityEngine.Object.Destroy(marker.Root);
@@ -274,10 +284,11 @@ internal sealed class PhotoEchoRenderer
         marker.Renderer.sprite = marker.PhotoSprite;
 
         // A new material is built from the photo texture so the renderer draws the photo rather
-        // than the album image.
+        // than the album image; the material it replaces is destroyed, here and in HidePhoto.
         Material? photoMaterial = CreateSpriteMaterial(marker.PhotoTexture);
         if (photoMaterial != null)
         {
+            UnityEngine.Object.Destroy(marker.Renderer.material);
             marker.Renderer.material = photoMaterial;
         }
 
@@ -338,6 +349,7 @@ internal sealed class PhotoEchoRenderer
         Material? albumMaterial = CreateSpriteMaterial(GetAlbumTexture(color));
         if (albumMaterial != null)
         {
+            UnityEngine.Object.Destroy(marker.Renderer.material);
             marker.Renderer.material = albumMaterial;
         }
 
@@ -395,6 +407,7 @@ internal sealed class PhotoEchoRenderer
 
         if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(path)))
         {
+            UnityEngine.Object.Destroy(texture);
             return null;
         }
 
@@ -443,6 +456,7 @@ internal sealed class PhotoEchoRenderer
         if (!ImageConversion.LoadImage(texture, bytes))
         {
             _logWarning?.Invoke("Failed to load embedded icon: " + resourceName);
+            UnityEngine.Object.Destroy(texture);
             return null;
         }
 
