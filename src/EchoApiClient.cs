@@ -13,8 +13,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using BoneLib.Notifications;
-using Il2CppInterop.Runtime;
-using UnityEngine;
 using UnityEngine.Networking;
 
 namespace TemporalEchoes;

@@ -1,9 +1,6 @@
 /*
  * Names the seven marker colours that album icons are loaded for.
  */
-using System.Text.Json.Serialization;
-using UnityEngine;
-
 namespace TemporalEchoes;
 
 /// <summary>

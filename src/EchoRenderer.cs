@@ -8,12 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Reflection;
 using BoneLib;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppSLZ.Marrow.Warehouse;
-using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -6,12 +6,8 @@
  * the cooldown.
  */
 using System;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using BoneLib;
-using BoneLib.BoneMenu;
 using Il2CppInterop.Runtime.Attributes;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
 

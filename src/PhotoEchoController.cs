@@ -8,11 +8,9 @@
  * to run before a camera is placed for the marker to show its icon.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using BoneLib;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;

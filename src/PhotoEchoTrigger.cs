@@ -5,7 +5,6 @@
  * transform hierarchy or by a hand being near the marker.
  */
 using System;
-using BoneLib;
 using MelonLoader;
 using UnityEngine;
 

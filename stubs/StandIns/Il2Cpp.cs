@@ -5,14 +5,6 @@
 using System;
 using System.Collections.Generic;
 
-namespace Il2CppInterop.Runtime
-{
-    /// <summary>The mod imports this namespace; nothing in it is called here.</summary>
-    public static class IL2CPP
-    {
-    }
-}
-
 namespace Il2CppInterop.Runtime.Attributes
 {
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
