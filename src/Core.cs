@@ -542,12 +542,12 @@ public class Core : MelonMod
     }
 
     /// <summary>
-    /// The trimmed name is passed through EchoText.Limit with 50; the same value is stored in the
-    /// echo and used as the body prefix.
+    /// The trimmed name is passed through EchoText.Limit with MaxAuthorNameLength (50); the same
+    /// value is stored in the echo and used as the body prefix.
     /// </summary>
     private static string GetEchoAuthorName()
     {
-        return EchoText.Limit(EchoPreferences.AuthorName.Trim(), 50);
+        return EchoText.Limit(EchoPreferences.AuthorName.Trim(), EchoLimits.MaxAuthorNameLength);
     }
 
     /// <summary>
@@ -564,7 +564,7 @@ public class Core : MelonMod
             return;
         }
 
-        var limited = EchoText.Limit(steamName.Trim(), 50);
+        var limited = EchoText.Limit(steamName.Trim(), EchoLimits.MaxAuthorNameLength);
         if (string.IsNullOrWhiteSpace(limited))
         {
             SendNotification("Temporal Echoes", "Steam name not found.",
@@ -587,8 +587,8 @@ public class Core : MelonMod
     /// </summary>
     private static string ComposeEchoBody(string body, string authorName)
     {
-        var bodyLimit = Math.Max(0, 180 - authorName.Length - 1);
-        return LimitText($"{authorName}:{LimitText(body, bodyLimit)}", 180);
+        var bodyLimit = Math.Max(0, EchoLimits.MaxEchoBodyLength - authorName.Length - 1);
+        return LimitText($"{authorName}:{LimitText(body, bodyLimit)}", EchoLimits.MaxEchoBodyLength);
     }
 
     private static string LimitText(string value, int maxLength)

@@ -300,7 +300,7 @@ internal static class EchoPreferences
     public static void SetAuthorName(string value)
     {
         // Names longer than 50 characters are cut to their first 50, and null becomes empty.
-        _authorName!.Value = EchoText.Limit(value ?? string.Empty, 50);
+        _authorName!.Value = EchoText.Limit(value ?? string.Empty, EchoLimits.MaxAuthorNameLength);
         MelonPreferences.Save();
     }
 
