@@ -125,7 +125,7 @@ public class Core : MelonMod
             SendDebugNotification,
             (title, message, type) => SendNotification(title, message, StatusPopupSeconds, type));
         _renderer = new EchoRenderer(() => ModEnabled, () => EchoPreferences.EchoNotifyCooldownSeconds, SendEchoNotification, LoggerInstance.Warning);
-        _photoRenderer = new PhotoEchoRenderer(() => ModEnabled, () => PhotoImagesDir, () => EchoPreferences.PhotoEchoNotifyCooldownSeconds, SendPhotoEchoNotification, SendMissingPhotoEchoNotification, LoggerInstance.Warning);
+        _photoRenderer = new PhotoEchoRenderer(() => ModEnabled, () => PhotoImagesDir, () => EchoPreferences.PhotoEchoNotifyCooldownSeconds, SendPhotoEchoNotification, DownloadMissingPhotoFile, LoggerInstance.Warning);
         _photoEcho = new PhotoEchoController(() => ModEnabled, () => PhotoImagesDir, LoggerInstance.Warning, JsonOptions);
         // Icons and assets load once here, before any level can render echoes.
         _renderer.LoadIcons();
@@ -764,7 +764,7 @@ public class Core : MelonMod
     /// Passed to the photo renderer as its missing-photo callback; it starts a download of that
     /// photo's image rather than showing a popup.
     /// </summary>
-    private static void SendMissingPhotoEchoNotification(PhotoEchoMetadata photo)
+    private static void DownloadMissingPhotoFile(PhotoEchoMetadata photo)
     {
         MelonCoroutines.Start(DownloadPhotoFileFromServer(photo));
     }
