@@ -824,18 +824,15 @@ public class Core : MelonMod
             {
                 // Each button binds its own message, file path and barcode, so Delete acts on the
                 // entry it was built for.
-                var capturedMessage = message;
-                var capturedPath = level.Path;
-                var capturedBarcode = level.File.levelBarcode;
-                var messageTitle = GetEchoMenuTitle(capturedMessage);
+                var messageTitle = GetEchoMenuTitle(message);
                 var messagePage = levelPage.CreatePage(messageTitle, Color.cyan);
                 messagePage.CreateFunction("Show Message", Color.white, () =>
                 {
-                    Menu.DisplayDialog("Temporal Echo", capturedMessage.body);
+                    Menu.DisplayDialog("Temporal Echo", message.body);
                 });
                 messagePage.CreateFunction("Delete", Color.yellow, () =>
                 {
-                    AskDeleteOwnedEcho(capturedPath, capturedBarcode, capturedMessage);
+                    AskDeleteOwnedEcho(level.Path, level.File.levelBarcode, message);
                 });
             }
         }
@@ -858,18 +855,15 @@ public class Core : MelonMod
 
             foreach (var photo in level.Photos.OrderByDescending(photo => photo.createdAt))
             {
-                var capturedPhoto = photo;
-                var capturedPath = level.Path;
-                var capturedBarcode = level.File.levelBarcode;
-                var photoTitle = GetPhotoEchoMenuTitle(capturedPhoto);
+                var photoTitle = GetPhotoEchoMenuTitle(photo);
                 var photoPage = levelPage.CreatePage(photoTitle, Color.yellow);
                 photoPage.CreateFunction("Show Info", Color.white, () =>
                 {
-                    Menu.DisplayDialog("Photo Echo", GetPhotoEchoInfo(capturedPhoto));
+                    Menu.DisplayDialog("Photo Echo", GetPhotoEchoInfo(photo));
                 });
                 photoPage.CreateFunction("Delete", Color.yellow, () =>
                 {
-                    AskDeleteOwnedPhotoEcho(capturedPath, capturedBarcode, capturedPhoto);
+                    AskDeleteOwnedPhotoEcho(level.Path, level.File.levelBarcode, photo);
                 });
             }
         }
